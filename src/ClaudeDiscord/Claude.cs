@@ -9,11 +9,15 @@ using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 namespace ClaudeDiscord {
+    // Was die Statusdatei für die Anzeige und Discord hergibt.
     /// <summary>Was der Claude-Assistent gerade tut.</summary>
     public class Anzeige {
         public bool ClaudeOffen;             // Claude-App auf dem Bildschirm
         public string Taetigkeit;            // "schreibt Code", null wenn inaktiv
         public string Plan;                  // "Claude Max"
+        /// <summary>
+        /// Nullable, so a missing percentage stays separate from 0.
+        /// </summary>
         public double? FuenfProzent;         // Verbrauch Fenster 5 Stunden, 0-100
         public double? WocheProzent;         // Verbrauch Woche, 0-100
         public DateTime? FuenfResetZeit;     // wann die 5 Stunden leer sind (Ortszeit)
