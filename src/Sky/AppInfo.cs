@@ -197,7 +197,7 @@ namespace Sky
             get { return System.IO.Path.Combine(System.IO.Path.GetTempPath(), "fentaLix-" + Ordner + "-Deinstallation.exe"); }
         }
 
-        public string UpdateBasis = "https://fentalix.example/apps/downloads/";
+        public string UpdateBasis = Environment.GetEnvironmentVariable("FENTALIX_UPDATE_BASIS") ?? "https://fentalix.example/apps/downloads/";
         public string Herausgeber = "fentaLix";
         public string Akzent = "#00FF88";
     }
