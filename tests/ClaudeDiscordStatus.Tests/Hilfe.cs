@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using ClaudeDiscord;
@@ -54,7 +56,35 @@ namespace ClaudeDiscordStatus.Tests
                 ((IDictionary)typeof(Verbrauch).GetField(feld, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         }
 
-        public static string Zeit(DateTime utc) { return utc.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"); }
+        /// <summary>
+        /// Ein Prozess namens claude, dessen Pfad \.local\bin\ enthält: so erkennt Claude.Laeuft die
+        /// Kommandozeilen-Installation. Unter Linux darf ein Ordnername Backslashes tragen.
+        /// </summary>
+        public static Process ClaudeStarten()
+        {
+            string ordner = Path.Combine(Ordner(), "\\.local\\bin\\");
+            Directory.CreateDirectory(ordner);
+            string claude = Path.Combine(ordner, "claude");
+            File.Copy("/bin/sleep", claude);
+            // Mono macht aus Backslashes im Programmpfad Schrägstriche und nennt ein eigenes Kind nach
+            // seinem ganzen Pfad; darum startet die Shell es, im Hintergrund, mit dem Pfad aus der Umgebung.
+            var start = new ProcessStartInfo("/bin/sh", "-c '\"$CLAUDE\" 600 >/dev/null 2>&1 & echo $!'") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["CLAUDE"] = claude;
+            int pid;
+            using (Process sh = Process.Start(start)) pid = int.Parse(sh.StandardOutput.ReadLine());
+            Process p = Process.GetProcessById(pid);
+            System.Threading.Thread.Sleep(200);
+            return p;
+        }
+
+        /// <summary>Schreibt die Nutzungsdatei, wie der Mod sie ablegt.</summary>
+        public static void Prozente(string datei, string konto, double fuenf, double woche, DateTime fuenfReset, DateTime wocheReset, string stand)
+        {
+            File.WriteAllText(datei, "{\"" + konto + "\":{\"id\":\"" + konto + "\",\"fuenf\":{\"percent\":" + fuenf.ToString(CultureInfo.InvariantCulture) + ",\"resetsAt\":\"" + Zeit(fuenfReset)
+                + "\"},\"woche\":{\"percent\":" + woche.ToString(CultureInfo.InvariantCulture) + ",\"resetsAt\":\"" + Zeit(wocheReset) + "\"},\"stand\":\"" + stand + "\"}}");
+        }
+
+        public static string Zeit(DateTime utc) { return utc.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture); }
 
         /// <summary>Eine Antwortzeile, wie Claude sie ins Sitzungsprotokoll schreibt.</summary>
         public static string Antwort(string id, DateTime utc, long ein, long cacheNeu, long cacheLesen, long aus,
