@@ -66,15 +66,17 @@ namespace ClaudeDiscordStatus.Tests
             Directory.CreateDirectory(ordner);
             string claude = Path.Combine(ordner, "claude");
             File.Copy("/bin/sleep", claude);
-            // Mono macht aus Backslashes im Programmpfad Schrägstriche und nennt ein eigenes Kind nach
-            // seinem ganzen Pfad; darum startet die Shell es, im Hintergrund, mit dem Pfad aus der Umgebung.
+            // Mono macht aus Backslashes im Programmpfad Schrägstriche; darum startet die Shell es, mit dem
+            // Pfad aus der Umgebung.
             var start = new ProcessStartInfo("/bin/sh", "-c '\"$CLAUDE\" 600 >/dev/null 2>&1 & echo $!'") { UseShellExecute = false, RedirectStandardOutput = true };
             start.EnvironmentVariables["CLAUDE"] = claude;
             int pid;
             using (Process sh = Process.Start(start)) pid = int.Parse(sh.StandardOutput.ReadLine());
-            Process p = Process.GetProcessById(pid);
-            System.Threading.Thread.Sleep(200);
-            return p;
+            // Mono merkt sich den Namen eines Prozesses, sobald es ihn öffnet: erst, wenn die Shell zu
+            // claude geworden ist.
+            for (int i = 0; i < 100 && File.ReadAllText("/proc/" + pid + "/comm").Trim() != "claude"; i++)
+                System.Threading.Thread.Sleep(20);
+            return Process.GetProcessById(pid);
         }
 
         /// <summary>Schreibt die Nutzungsdatei, wie der Mod sie ablegt.</summary>
