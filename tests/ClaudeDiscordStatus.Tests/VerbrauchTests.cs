@@ -56,10 +56,7 @@ namespace ClaudeDiscordStatus.Tests
             // Nur die letzten 15 Minuten zählen für das Tempo.
             Assert.Equal(100, s.ProMinute);
             DateTime mitternacht = DateTime.Today.ToUniversalTime();
-            long heute = 0;
-            if (alt >= mitternacht) heute += 7000;
-            if (frueh >= mitternacht) heute += 3000;
-            heute += 1500;
+            long heute = (alt >= mitternacht ? 7000 : 0) + (frueh >= mitternacht ? 3000 : 0) + (spaet >= mitternacht ? 1500 : 0);
             Assert.Equal(heute, s.Heute);
             // 24 Stücke zu 5 Minuten, 23 ist jetzt; 92 Minuten sind Stück 23 - 18.
             Assert.Equal(24, s.Verlauf.Length);
