@@ -75,16 +75,21 @@ namespace UpdateServer
             if (name == "latest.sig")
             {
                 byte[] info = Neueste(id);
-                if (info == null) return null;
-                using (var rsa = new RSACryptoServiceProvider())
-                {
-                    rsa.PersistKeyInCsp = false;
-                    rsa.FromXmlString(File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "privater-schluessel.xml")));
-                    return Encoding.ASCII.GetBytes(Convert.ToBase64String(rsa.SignData(info, CryptoConfig.MapNameToOID("SHA256"))));
-                }
+                return info == null ? null : Unterschreiben(info);
             }
             string datei = Path.Combine(Ordner, name);
             return name.IndexOfAny(new[] { '\\', '/' }) < 0 && File.Exists(datei) ? File.ReadAllBytes(datei) : null;
+        }
+
+        /// <summary>Base64 der Unterschrift über genau diese Bytes, mit dem Schlüssel dieses Stand-ins.</summary>
+        public static byte[] Unterschreiben(byte[] info)
+        {
+            using (var rsa = new RSACryptoServiceProvider())
+            {
+                rsa.PersistKeyInCsp = false;
+                rsa.FromXmlString(File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "privater-schluessel.xml")));
+                return Encoding.ASCII.GetBytes(Convert.ToBase64String(rsa.SignData(info, CryptoConfig.MapNameToOID("SHA256"))));
+            }
         }
 
         /// <summary>latest.json für die zuletzt geschriebene .exe im Ordner, null ohne eine.</summary>

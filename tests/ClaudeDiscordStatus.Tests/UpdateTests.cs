@@ -115,17 +115,8 @@ namespace ClaudeDiscordStatus.Tests
             byte[] echt = Encoding.UTF8.GetBytes("{\"id\":\"claudediscord\",\"version\":\"9.0.0\",\"datei\":\"X.exe\",\"groesse\":1,\"sha256\":\"00\"}");
             byte[] veraendert = Encoding.UTF8.GetBytes("{\"id\":\"claudediscord\",\"version\":\"9.0.1\",\"datei\":\"X.exe\",\"groesse\":1,\"sha256\":\"00\"}");
 
-            Assert.Contains("anderen Programm", Abgelehnt(fremd, Unterschrift(fremd)));
-            Assert.Contains("Unterschrift", Abgelehnt(veraendert, Unterschrift(echt)));
-        }
-
-        static byte[] Unterschrift(byte[] info)
-        {
-            using (var rsa = new RSACryptoServiceProvider())
-            {
-                rsa.FromXmlString(File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(UpdateServer.Server).Assembly.Location), "privater-schluessel.xml")));
-                return Encoding.ASCII.GetBytes(Convert.ToBase64String(rsa.SignData(info, CryptoConfig.MapNameToOID("SHA256"))));
-            }
+            Assert.Contains("anderen Programm", Abgelehnt(fremd, UpdateServer.Server.Unterschreiben(fremd)));
+            Assert.Contains("Unterschrift", Abgelehnt(veraendert, UpdateServer.Server.Unterschreiben(echt)));
         }
 
         /// <summary>Liefert latest.json und latest.sig so, wie sie übergeben werden, und gibt Pruefens Fehler zurück.</summary>
