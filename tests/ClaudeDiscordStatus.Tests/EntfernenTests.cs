@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -6,7 +7,7 @@ using Xunit;
 
 namespace ClaudeDiscordStatus.Tests
 {
-    /// <summary>Was das Entfernen-Fenster ausführt: Installation.Deinstallieren, und das Protokoll.</summary>
+    /// <summary>Was Installations- und Entfernen-Fenster ausführen: Installation.Installieren und Deinstallieren, und das Protokoll.</summary>
     public class EntfernenTests
     {
         const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
@@ -29,6 +30,33 @@ namespace ClaudeDiscordStatus.Tests
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Run)) Assert.Null(k.GetValue(a.RunName));
             Assert.Null(Registry.CurrentUser.OpenSubKey(a.UninstallKey));
             Assert.Null(Registry.CurrentUser.OpenSubKey(a.OrtKey));
+        }
+
+        [Fact]
+        public void InstallierenRichtetAllesEin()
+        {
+            AppInfo a = Hilfe.App();
+            var schritte = new List<int>();
+            bool eingerichtet = false;
+            a.NachInstallieren = delegate { eingerichtet = true; };
+
+            // Am Ende startet InstallExe --hintergrund: eine Kopie des Testprogramms, die darauf gleich endet.
+            Installation.Installieren(a, true, (nr, text) => schritte.Add(nr));
+
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, schritte);
+            Assert.Equal(File.ReadAllBytes(a.EigeneExe), File.ReadAllBytes(a.InstallExe));
+            Assert.True(Installation.Autostart(a));
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(a.UninstallKey))
+            {
+                Assert.Equal(a.Version, k.GetValue("DisplayVersion"));
+                Assert.Equal("\"" + a.InstallExe + "\" --deinstallieren", k.GetValue("UninstallString"));
+            }
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(a.OrtKey)) Assert.Equal(a.InstallOrdner, k.GetValue("Ordner"));
+            Assert.Contains("installiert.", File.ReadAllText(Path.Combine(a.InstallOrdner, "protokoll.log")));
+            Assert.True(eingerichtet);
+
+            Installation.Deinstallieren(a);
+            RegistryLeer(a);
         }
 
         [Fact]
