@@ -785,11 +785,15 @@ namespace Sky
             Hintergrund(delegate()
             {
                 string neu = Updater.Laden(A, u);
-                // The background part is stopped before Austauschen and started again after it.
+                // The background part is stopped before Austauschen and started again after it,
+                // also when the swap fails.
                 Installation.HintergrundBeenden(A);
-                Updater.Austauschen(A, neu);
-                Log.Schreiben("Update auf " + u.Version + " (von Hand).");
-                Installation.HintergrundStarten(A);
+                try
+                {
+                    Updater.Austauschen(A, neu);
+                    Log.Schreiben("Update auf " + u.Version + " (von Hand).");
+                }
+                finally { Installation.HintergrundStarten(A); }
                 W.Dispatcher.BeginInvoke(new Action(delegate()
                 {
                     W.Closed += (s, e) =>
