@@ -14,7 +14,7 @@ namespace ClaudeDiscord
     public class GifBild : System.Windows.Controls.Image
     {
         /// <summary>
-        /// The cache is shared by all instances and keyed by URL only. It holds at most six films,
+        /// The cache is shared by all instances and keyed by URL and size. It holds at most six films,
         /// and the one stored longest ago is dropped first.
         /// </summary>
         private static readonly Dictionary<string, Film> Speicher = new Dictionary<string, Film>();
@@ -56,7 +56,7 @@ namespace ClaudeDiscord
             Source = null;
             if (url == null) return;
             Film schon;
-            lock (Sperre) { Speicher.TryGetValue(url, out schon); }
+            lock (Sperre) { Speicher.TryGetValue(url + "|" + Pixel, out schon); }
             if (schon != null) { Zeigen(schon); return; }
             // With --bild the film is loaded on this thread, so it is on screen before the picture
             // is taken.
@@ -146,7 +146,8 @@ namespace ClaudeDiscord
                 lock (Sperre)
                 {
                     // The stored URL moves to the end of the order, so it is evicted last.
-                    Speicher[url] = f; Reihenfolge.Remove(url); Reihenfolge.Add(url);
+                    string schluessel = url + "|" + pixel;
+                    Speicher[schluessel] = f; Reihenfolge.Remove(schluessel); Reihenfolge.Add(schluessel);
                     while (Reihenfolge.Count > 6) { Speicher.Remove(Reihenfolge[0]); Reihenfolge.RemoveAt(0); }
                 }
                 return f;

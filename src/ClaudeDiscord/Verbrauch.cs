@@ -160,7 +160,7 @@ namespace ClaudeDiscord
         {
             if (!Directory.Exists(Ordner)) return;
             IEnumerable<string> dateien;
-            try { dateien = Directory.EnumerateFiles(Ordner, "*.jsonl", SearchOption.AllDirectories); }
+            try { dateien = Directory.GetFiles(Ordner, "*.jsonl", SearchOption.AllDirectories); }
             catch { return; }
 
             HashSet<string> vorhanden = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
