@@ -73,7 +73,7 @@ namespace ClaudeDiscord
                     sb.Append(",\"timestamps\":{\"start\":").Append(endeMs - 18000000L).Append(",\"end\":").Append(endeMs).Append('}');
                 else
                     sb.Append(",\"timestamps\":{\"start\":").Append(startMs).Append('}');
-                sb.Append(",\"assets\":{\"large_image\":").Append(Q(bild ?? "https://claude.ai/apple-touch-icon.png")).Append(",\"large_text\":").Append(Q(bildText));
+                sb.Append(",\"assets\":{\"large_image\":").Append(Q(bild ?? Claude.LogoUrl)).Append(",\"large_text\":").Append(Q(bildText));
                 if (klein != null)
                     sb.Append(",\"small_image\":").Append(Q(klein)).Append(",\"small_text\":").Append(Q(kleinText ?? "Claude"));
                 sb.Append('}');

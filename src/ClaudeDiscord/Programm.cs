@@ -94,8 +94,8 @@ namespace ClaudeDiscord
                 { "5h%", "13%" }, { "w%", "2%" },
                 { "5h-time", "4H 17M" }, { "w-time", "6D 06H" }
             };
-            st["details"] = Claude.Gestalten("**{plan}** • {act}", vars);
-            st["state"] = Claude.Gestalten("**5H:** {5h%} *({5h-time})* • **7D:** {w%} *({w-time})*", vars);
+            st["details"] = Claude.Gestalten(Claude.StandardZeile1, vars);
+            st["state"] = Claude.Gestalten(Claude.StandardZeile2, vars);
             st["start"] = DateTimeOffset.UtcNow.AddMinutes(-64).ToUnixTimeMilliseconds();
             st["ende"] = 0L;
             st["gross"] = Claude.LogoBild("schreibt Code");

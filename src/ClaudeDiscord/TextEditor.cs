@@ -139,10 +139,10 @@ namespace ClaudeDiscord
             stapel.Children.Add(k);
 
             stapel.Children.Add(Klein("ZEILE 1"));
-            Z1 = Feld(s.Zeile1 ?? "**{plan}** • {act}");
+            Z1 = Feld(s.Zeile1 ?? Claude.StandardZeile1);
             stapel.Children.Add(Z1);
             stapel.Children.Add(Klein("ZEILE 2"));
-            Z2 = Feld(s.Zeile2 ?? "**5H:** {5h%} *({5h-time})* • **7D:** {w%} *({w-time})*");
+            Z2 = Feld(s.Zeile2 ?? Claude.StandardZeile2);
             stapel.Children.Add(Z2);
 
             stapel.Children.Add(Klein("EINFÜGEN"));
@@ -187,15 +187,15 @@ namespace ClaudeDiscord
 
             DockPanel unten = new DockPanel { Margin = new Thickness(0,12,0,0), LastChildFill = false };
             Button zu = new Button { Style = (Style)R["BtnLeise"], Content = "Standard", Padding = new Thickness(12,5,12,5) };
-            zu.Click += delegate { Z1.Text = "**{plan}** • {act}"; Z2.Text = "**5H:** {5h%} *({5h-time})* • **7D:** {w%} *({w-time})*"; };
+            zu.Click += delegate { Z1.Text = Claude.StandardZeile1; Z2.Text = Claude.StandardZeile2; };
             Button ja = new Button { Style = (Style)R["BtnPri"], Content = "Speichern", Padding = new Thickness(16,5,16,5), Margin = new Thickness(8,0,0,0), IsDefault = true };
             ja.Click += delegate {
                 // Settings are read again here so fields this dialog doesn't edit are kept.
                 Einstellungen neu = Programm.EinstellungenLesen();
                 // Text equal to the default (after trimming) is stored as null, so the setting
                 // stays on the default.
-                neu.Zeile1 = Z1.Text.Trim() == "**{plan}** • {act}" ? null : Z1.Text.Trim();
-                neu.Zeile2 = Z2.Text.Trim() == "**5H:** {5h%} *({5h-time})* • **7D:** {w%} *({w-time})*" ? null : Z2.Text.Trim();
+                neu.Zeile1 = Z1.Text.Trim() == Claude.StandardZeile1 ? null : Z1.Text.Trim();
+                neu.Zeile2 = Z2.Text.Trim() == Claude.StandardZeile2 ? null : Z2.Text.Trim();
                 Programm.EinstellungenSchreiben(neu);
                 if (W != null) W.Close();
             };

@@ -387,9 +387,9 @@ namespace Sky
 
         private static System.Net.WebClient Client(AppInfo a)
         {
-            // TLS 1.2 und 1.3; TLS 1.3 hat im Framework 4.5 noch keinen Namen.
+            // TLS 1.2 und 1.3; wird 1.3 abgelehnt, bleibt es bei 1.2.
             try { System.Net.ServicePointManager.SecurityProtocol =
-                System.Net.SecurityProtocolType.Tls12 | (System.Net.SecurityProtocolType)12288; }
+                System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13; }
             catch { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; }
             var c = new System.Net.WebClient();
             // The same User-Agent string is sent by Rueckmeldung, so the server sees both requests
@@ -412,7 +412,7 @@ namespace Sky
             try
             {
                 try { System.Net.ServicePointManager.SecurityProtocol =
-                    System.Net.SecurityProtocolType.Tls12 | (System.Net.SecurityProtocolType)12288; }
+                    System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13; }
                 catch { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; }
                 var w = new System.Collections.Generic.Dictionary<string, object>
                 {
