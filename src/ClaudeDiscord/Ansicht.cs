@@ -90,7 +90,7 @@ namespace ClaudeDiscord
             R = r;
             Border karte = Karte();
 
-            DockPanel Stapel = new DockPanel { LastChildFill = false };
+            DockPanel stapel = new DockPanel { LastChildFill = false };
 
             TextBlock kopf = Ueberschrift("SO SIEHT ES IN DISCORD AUS");
             DockPanel.SetDock(kopf, Dock.Top);
@@ -168,7 +168,7 @@ namespace ClaudeDiscord
             BtnSchrift.Click += delegate { new TextEditor(R).Zeigen(Window.GetWindow(BtnSchrift)); };
             boden.Children.Add(beschriftung);
             boden.Children.Add(BtnSchrift);
-            Stapel.Children.Add(boden);
+            stapel.Children.Add(boden);
 
             Border trenner = new Border
             {
@@ -176,19 +176,19 @@ namespace ClaudeDiscord
                 Margin = new Thickness(0, 8, 0, 9)
             };
             DockPanel.SetDock(trenner, Dock.Bottom);
-            Stapel.Children.Add(trenner);
+            stapel.Children.Add(trenner);
 
             // DockPanel stacks by child order, not creation order. The connection row sits at the
             // very top, above the line and the heading, then the empty text, the Discord card and
             // the switches. The button row stays at the bottom with the divider above it.
-            Stapel.Children.Add(conn);
-            Stapel.Children.Add(linie);
-            Stapel.Children.Add(kopf);
-            Stapel.Children.Add(TxtLeer);
-            Stapel.Children.Add(DcKarte);
-            Stapel.Children.Add(sch);
+            stapel.Children.Add(conn);
+            stapel.Children.Add(linie);
+            stapel.Children.Add(kopf);
+            stapel.Children.Add(TxtLeer);
+            stapel.Children.Add(DcKarte);
+            stapel.Children.Add(sch);
 
-            karte.Child = Stapel;
+            karte.Child = stapel;
             Links = karte;
             karte.SizeChanged += delegate { Angleichen(); };
             return karte;
@@ -202,18 +202,18 @@ namespace ClaudeDiscord
             // both columns exist.
             if (Links == null || Token == null) return;
 
-            FrameworkElement RS = Token;
+            FrameworkElement spalte = Token;
             // Walks up the logical parent and falls back to the visual parent where there is none,
-            // until it reaches the element named "RechteSpalte". If no such ancestor exists, RS
+            // until it reaches the element named "RechteSpalte". If no such ancestor exists, spalte
             // ends up null and nothing changes.
-            while (RS != null && RS.Name != "RechteSpalte")
-                RS = (RS.Parent ?? VisualTreeHelper.GetParent(RS)) as FrameworkElement;
+            while (spalte != null && spalte.Name != "RechteSpalte")
+                spalte = (spalte.Parent ?? VisualTreeHelper.GetParent(spalte)) as FrameworkElement;
             // Before the first layout pass ActualHeight is 0, and comparing then would collapse
             // the token card.
-            if (RS == null || RS.ActualHeight <= 0 || Links.ActualHeight <= 0) return;
+            if (spalte == null || spalte.ActualHeight <= 0 || Links.ActualHeight <= 0) return;
 
             // Token-Karte so weit strecken, dass die rechte Spalte so hoch wie die linke ist
-            double diff = Links.ActualHeight - RS.ActualHeight;
+            double diff = Links.ActualHeight - spalte.ActualHeight;
             // Setting Token.Height raises SizeChanged, which calls this method again. The
             // half-pixel tolerance ends that loop once the heights match.
             if (Math.Abs(diff) < 0.5) return;
@@ -441,7 +441,7 @@ namespace ClaudeDiscord
             Token = a;
             a.SizeChanged += delegate { Angleichen(); };
 
-            DockPanel DP = new DockPanel();
+            DockPanel inhalt = new DockPanel();
 
             DockPanel kopf = new DockPanel { LastChildFill = false };
             DockPanel.SetDock(kopf, Dock.Top);
@@ -449,7 +449,7 @@ namespace ClaudeDiscord
             TxtTempo = new TextBlock { FontSize = 12.5, FontWeight = FontWeights.SemiBold, Foreground = B("Tx") };
             DockPanel.SetDock(TxtTempo, Dock.Right);
             kopf.Children.Add(TxtTempo);
-            DP.Children.Add(kopf);
+            inhalt.Children.Add(kopf);
 
             Saeulen = new Grid { MinHeight = 14, Margin = new Thickness(0, 6, 0, 0) };
             for (int i = 0; i < 24; i++)
@@ -471,11 +471,11 @@ namespace ClaudeDiscord
                 Margin = new Thickness(0, 5, 0, 0)
             };
             DockPanel.SetDock(TxtTokenUnten, Dock.Bottom);
-            DP.Children.Add(TxtTokenUnten);
-            DP.Children.Add(Saeulen);
+            inhalt.Children.Add(TxtTokenUnten);
+            inhalt.Children.Add(Saeulen);
 
             Saeulen.SizeChanged += delegate { SaeulenZeichnen(); };
-            a.Child = DP;
+            a.Child = inhalt;
             a.ToolTip = "Gezählt aus Claudes Protokoll: Säulen = Token je 5 Minuten, rechts ist jetzt";
             return a;
         }
@@ -531,7 +531,7 @@ namespace ClaudeDiscord
             }
         }
 
-        // Schalter createn -------------------------------------------------
+        // Schalter erzeugen -------------------------------------------------
 
         CheckBox Schalter(string titel, Action<Einstellungen, bool> setzen)
         {

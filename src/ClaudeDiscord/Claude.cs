@@ -87,7 +87,7 @@ namespace ClaudeDiscord {
             if (a.Details.Length < 2) a.Details = "Claude";                // nie ganz leer schalten, genau eine Ansage
             if (e.Verbrauch) {
                 a.State = Gestalten(e.Zeile2 ?? StandardZeile2, w);
-                // A line two should that is too short is dropped rather than shown as a stub.
+                // A line two that is too short is dropped rather than shown as a stub.
                 if (a.State.Length < 2) a.State = null;
             }
             return a;
@@ -98,9 +98,9 @@ namespace ClaudeDiscord {
         /// <summary>Buchstaben in eine Pseudo-Unicode-Schrift. Ziffern nur dort, wo es einen
         /// Codepunkt gibt - der Rest bleibt.</summary>
         public static string Schrift(string s, string art) {
-            int art2 = Array.IndexOf(Schriften, art ?? "normal");
+            int reihe = Array.IndexOf(Schriften, art ?? "normal");
             // Index 0 ("normal") and unknown names (-1) both return the text unchanged.
-            if (art2 <= 0 || s == null) return s;
+            if (reihe <= 0 || s == null) return s;
             var b = new StringBuilder();
             foreach (char c in s) {
                 string ab;
@@ -109,9 +109,9 @@ namespace ClaudeDiscord {
                 if (art == "doppel" && DoppelAusnahmen.TryGetValue(c, out ab)) { b.Append(ab); continue; }
                 // The offset is added to the block start; in "fett", 'C' becomes 0x1D5D4 + 2.
                 // ConvertFromUtf32 returns two UTF-16 chars.
-                if (c >= 'A' && c <= 'Z') b.Append(char.ConvertFromUtf32(SchriftStart[art2, 0] + c - 'A'));
-                else if (c >= 'a' && c <= 'z') b.Append(char.ConvertFromUtf32(SchriftStart[art2, 1] + c - 'a'));
-                else if (c >= '0' && c <= '9' && SchriftStart[art2, 2] != 0) b.Append(char.ConvertFromUtf32(SchriftStart[art2, 2] + c - '0'));
+                if (c >= 'A' && c <= 'Z') b.Append(char.ConvertFromUtf32(SchriftStart[reihe, 0] + c - 'A'));
+                else if (c >= 'a' && c <= 'z') b.Append(char.ConvertFromUtf32(SchriftStart[reihe, 1] + c - 'a'));
+                else if (c >= '0' && c <= '9' && SchriftStart[reihe, 2] != 0) b.Append(char.ConvertFromUtf32(SchriftStart[reihe, 2] + c - '0'));
                 else b.Append(c);
             }
             return b.ToString();
@@ -209,11 +209,10 @@ namespace ClaudeDiscord {
                 w["5h%"] = Verbrauch.Kurz(a.Token.FuenfToken);
                 w["w%"] = Verbrauch.Kurz(a.Token.WocheToken) + " Token";
             }
-            DateTime? fuenfCnt = fuenfBis, wocheCnt = wocheBis;
-            w["5h-left"] = Rest(fuenfCnt);
-            w["5h-at"] = Tag(fuenfCnt);
-            w["w-left"] = RestLang(wocheCnt);
-            w["w-at"] = Tag(wocheCnt);
+            w["5h-left"] = Rest(fuenfBis);
+            w["5h-at"] = Tag(fuenfBis);
+            w["w-left"] = RestLang(wocheBis);
+            w["w-at"] = Tag(wocheBis);
             // With Reset off, both time values are null, so their bracket groups vanish in
             // Gestalten.
             w["5h-time"] = e.Reset ? (e.Uhrzeit ? w["5h-at"] : w["5h-left"]) : null;
@@ -385,7 +384,7 @@ namespace ClaudeDiscord {
         static void ModProzent(string konto, Anzeige a) {
             if (konto == null) return;
             IDictionary belegung = null;
-            string jeder = null;
+            string juengster = null;
             // The bridge file and the per-account file are both read. The entry with the highest
             // "stand" across both wins.
             foreach (string datei in new[] { ModBruecke.Datei, Path.Combine(Heim, ".claude", "limit-balken-konten.json") }) {
@@ -396,14 +395,14 @@ namespace ClaudeDiscord {
                     if ((DateTime.Now - File.GetLastWriteTime(datei)).TotalDays > 8) continue;
                     var daten = Json.DeserializeObject(File.ReadAllText(datei)) as IDictionary;
                     foreach (DictionaryEntry kt in daten) {
-                        var konten = kt.Value as IDictionary;
-                        if (konten == null) continue;
-                        if ((string)kt.Key == konto || konten["id"] as string == konto) {
+                        var eintrag = kt.Value as IDictionary;
+                        if (eintrag == null) continue;
+                        if ((string)kt.Key == konto || eintrag["id"] as string == konto) {
                             // Die juengste Fassung von diesem Konto zaehlt, nicht die erste der Datei.
-                            string stand = konten["stand"] as string ?? "";
+                            string stand = eintrag["stand"] as string ?? "";
                             // "stand" is compared as an ordinal string. A missing value counts as
                             // "" and loses to any other, and on a tie the earlier entry stays.
-                            if (belegung == null || string.CompareOrdinal(stand, jeder) > 0) { belegung = konten; jeder = stand; }
+                            if (belegung == null || string.CompareOrdinal(stand, juengster) > 0) { belegung = eintrag; juengster = stand; }
                         }
                     }
                 } catch { } // gerade im Schreiben
@@ -424,10 +423,10 @@ namespace ClaudeDiscord {
             // invariant culture.
             double v = Convert.ToDouble(balken["percent"], CultureInfo.InvariantCulture);
             DateTime bis;
-            string roh2 = balken["resetsAt"] as string;
+            string roh = balken["resetsAt"] as string;
             // RoundtripKind keeps a Z or offset. A value without a zone is Unspecified, and
             // ToLocalTime then treats it as UTC.
-            if (roh2 != null && DateTime.TryParse(roh2, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out bis)) {
+            if (roh != null && DateTime.TryParse(roh, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out bis)) {
                 bis = bis.ToLocalTime();
                 // A reset already in the past means the window has restarted, so the result is 0
                 // with no reset time.

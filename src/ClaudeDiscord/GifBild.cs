@@ -118,9 +118,9 @@ namespace ClaudeDiscord
                         bild.SelectActiveFrame(dim, k);
                         // Each frame has a 4-byte entry at offset 4*k; times 10 gives
                         // milliseconds. For example, 8 gives 80 ms.
-                        int ms2 = (laufzeit != null && laufzeit.Length >= 4 * (k + 1)) ? BitConverter.ToInt32(laufzeit, 4 * k) * 10 : 100;
+                        int dauer = (laufzeit != null && laufzeit.Length >= 4 * (k + 1)) ? BitConverter.ToInt32(laufzeit, 4 * k) * 10 : 100;
                         // Delays under 20 ms become 100 ms.
-                        f.Dauer[k] = ms2 < 20 ? 100 : ms2;
+                        f.Dauer[k] = dauer < 20 ? 100 : dauer;
                         // Each frame is scaled to a square of pixel by pixel; the aspect ratio is
                         // not kept.
                         using (System.Drawing.Bitmap klein = new System.Drawing.Bitmap(pixel, pixel, System.Drawing.Imaging.PixelFormat.Format32bppArgb))

@@ -217,9 +217,8 @@ namespace ClaudeDiscord
                         eintraege.Add(new KeyValuePair<string, Action>("Nach Updates suchen", delegate { JetztPruefen.Set(); }));
                         eintraege.Add(new KeyValuePair<string, Action>("", null));
                         eintraege.Add(new KeyValuePair<string, Action>("Beenden", delegate { stop.Set(); }));
-                        var menue = eintraege;
 
-                        var tray = new Tray(App, delegate { return TrayText; }, menue);
+                        var tray = new Tray(App, delegate { return TrayText; }, eintraege);
                         tray.Infos = delegate { return TrayInfos; };
                         // Signaling stop closes the tray, which ends Application.Run.
                         Starte(delegate
@@ -323,11 +322,11 @@ namespace ClaudeDiscord
 
                     var infos = Claude.TrayZeilen(f);
                     TrayInfos = infos;
-                    string tat2 = f.Details == null ? (f.ClaudeOffen ? "wartet auf Discord" : "Claude ist zu")
+                    string zustand = f.Details == null ? (f.ClaudeOffen ? "wartet auf Discord" : "Claude ist zu")
                         : (discord.Verbunden ? (f.Plan != null ? f.Plan + " • " : "") + (f.Taetigkeit ?? "Leerlauf") : "wartet auf Discord");
                     // The tray text has at most three lines: the status and the first two info
                     // lines, with "5 Stunden" shortened to "5H".
-                    TrayText = tat2
+                    TrayText = zustand
                         + (infos.Count > 0 ? "\n" + infos[0].Replace("5 Stunden", "5H") : "")
                         + (infos.Count > 1 ? "\n" + infos[1] : "");
 

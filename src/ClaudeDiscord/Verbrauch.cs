@@ -280,9 +280,9 @@ namespace ClaudeDiscord
                 out zeit)) return;
             if (zeit < grenze) return;
 
-            int ender = z.IndexOf("\"iterations\"", u, StringComparison.Ordinal);
+            int schluss = z.IndexOf("\"iterations\"", u, StringComparison.Ordinal);
             // The section runs from usage to "iterations", or else at most 400 characters.
-            string abschnitt = z.Substring(u, (ender > u ? ender : Math.Min(z.Length, u + 400)) - u);
+            string abschnitt = z.Substring(u, (schluss > u ? schluss : Math.Min(z.Length, u + 400)) - u);
             long token = 0;
             // Only the first match per field counts, so a repeated name further in the section is
             // not added again.

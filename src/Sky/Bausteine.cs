@@ -196,7 +196,7 @@ namespace Sky
             Log.Datei = null;
             // Path and EigenerOrt are captured before OrtKey is deleted, because afterwards
             // InstallOrdner could resolve differently.
-            string ordner2 = a.InstallOrdner;
+            string programmOrdner = a.InstallOrdner;
             bool eigenerOrt = a.OrtWaehlbar && a.EigenerOrt;
             if (a.OrtWaehlbar) { try { Registry.CurrentUser.DeleteSubKeyTree(a.OrtKey, false); } catch { } }
             if (eigenerOrt)
@@ -207,21 +207,21 @@ namespace Sky
                                              "status.json", "status.json.tmp", "protokoll.log",
                                              "einstellungen.json" })
                 {
-                    string ziel = System.IO.Path.Combine(ordner2, d);
+                    string ziel = System.IO.Path.Combine(programmOrdner, d);
                     if (System.IO.File.Exists(ziel)) Wiederholen(delegate { System.IO.File.Delete(ziel); });
                 }
                 try
                 {
-                    if (System.IO.Directory.Exists(ordner2)
-                        && System.IO.Directory.GetFileSystemEntries(ordner2).Length == 0)
-                        System.IO.Directory.Delete(ordner2);
+                    if (System.IO.Directory.Exists(programmOrdner)
+                        && System.IO.Directory.GetFileSystemEntries(programmOrdner).Length == 0)
+                        System.IO.Directory.Delete(programmOrdner);
                 }
                 catch { }
             }
             else
             {
-                if (System.IO.Directory.Exists(ordner2))
-                    Wiederholen(delegate { System.IO.Directory.Delete(ordner2, true); });
+                if (System.IO.Directory.Exists(programmOrdner))
+                    Wiederholen(delegate { System.IO.Directory.Delete(programmOrdner, true); });
                 // The parent fentaLix folder may hold other apps, so it is removed only when empty.
                 try
                 {
@@ -263,10 +263,10 @@ namespace Sky
         /// </summary>
         public static void HintergrundBeenden(AppInfo a)
         {
-            EventWaitHandle anDie;
-            if (EventWaitHandle.TryOpenExisting(a.StopName, out anDie))
+            EventWaitHandle stop;
+            if (EventWaitHandle.TryOpenExisting(a.StopName, out stop))
             {
-                using (anDie) anDie.Set();
+                using (stop) stop.Set();
                 for (int i = 0; i < 80 && Status.HintergrundLaeuft(a); i++) Thread.Sleep(100);
             }
             if (!Status.HintergrundLaeuft(a)) return;

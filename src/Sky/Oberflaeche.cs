@@ -77,8 +77,8 @@ namespace Sky
                 {
                     // The window is found by exact title, which must equal a.Name. If none is
                     // found, this call just returns.
-                    IntPtr vordrgrund = FindWindow(null, a.Name);
-                    if (vordrgrund != IntPtr.Zero) { ShowWindow(vordrgrund, 9); SetForegroundWindow(vordrgrund); } // SW_RESTORE
+                    IntPtr fenster = FindWindow(null, a.Name);
+                    if (fenster != IntPtr.Zero) { ShowWindow(fenster, 9); SetForegroundWindow(fenster); } // SW_RESTORE
                     return 0;
                 }
                 try
@@ -118,16 +118,16 @@ namespace Sky
                 o.Beispiel(seite);
                 // The content is detached so it can be measured and rendered on its own; the
                 // window is never shown.
-                FrameworkElement kopf = (FrameworkElement)o.W.Content;
+                FrameworkElement inhalt = (FrameworkElement)o.W.Content;
                 o.W.Content = null;
-                kopf.Measure(new Size(o.W.Width, o.W.Height));
-                kopf.Arrange(new Rect(0, 0, o.W.Width, o.W.Height));
-                kopf.UpdateLayout();
+                inhalt.Measure(new Size(o.W.Width, o.W.Height));
+                inhalt.Arrange(new Rect(0, 0, o.W.Width, o.W.Height));
+                inhalt.UpdateLayout();
                 // 144 DPI is 1.5 × 96, so the layout stays the same and only the pixels grow: a
                 // width of 400 renders 600 pixels wide.
                 var px = new RenderTargetBitmap((int)(o.W.Width * 1.5), (int)(o.W.Height * 1.5),
                     144, 144, PixelFormats.Pbgra32);
-                px.Render(kopf);
+                px.Render(inhalt);
                 var enc = new PngBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(px));
                 using (var f = File.Create(IOPath.Combine(ordner, seite + ".png"))) enc.Save(f);
@@ -536,9 +536,9 @@ namespace Sky
 
         string Grund()
         {
-            RadioButton ar = E<UniformGrid>("Gruende").Children.OfType<RadioButton>().FirstOrDefault(r => r.IsChecked == true);
+            RadioButton gewaehlt = E<UniformGrid>("Gruende").Children.OfType<RadioButton>().FirstOrDefault(r => r.IsChecked == true);
             // The Tag is the reason key that GrundPruefen and the feedback use.
-            return ar != null ? (string)ar.Tag : null;
+            return gewaehlt != null ? (string)gewaehlt.Tag : null;
         }
 
         // Kann "Entfernen" gedrückt werden? — Bei "etwas anderes" ist ein Grundtext Pflicht.
