@@ -160,8 +160,8 @@ namespace ClaudeDiscord
                 string e = teil.Trim();
                 if (e.Length == 0) continue;
                 // eigene Einträge raus, der aktuelle kommt unten wieder dazu
-                if (e.TrimEnd('\\', '/').EndsWith("\\fentalix-discord-status", StringComparison.OrdinalIgnoreCase)
-                    || e.TrimEnd('\\', '/').EndsWith("/fentalix-discord-status", StringComparison.OrdinalIgnoreCase))
+                if (e.TrimEnd('\\', '/').EndsWith("\\" + Name, StringComparison.OrdinalIgnoreCase)
+                    || e.TrimEnd('\\', '/').EndsWith("/" + Name, StringComparison.OrdinalIgnoreCase))
                     continue;
                 eintraege.Add(e);
             }
